@@ -1,0 +1,184 @@
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
+using System.Net.Http;
+using System.Threading;
+using System.Threading.Tasks;
+using DayzServerManager;
+using DayzServerManager.Util;
+using Microsoft.Win32;
+using Newtonsoft.Json;
+
+namespace DayzServerManager
+{
+    internal class Program
+    {
+        public enum ServerStatusType
+        {
+            Run,
+            Locked,
+            Shutdown
+        }
+        public static Program.ServerStatusType ServerStatus;
+
+        public static async Task Main(string[] args)
+        {
+            await Util.Util.CheckServer();
+
+            string backupPath = JsonConvert.DeserializeObject<Program.ConfigClass>(File.ReadAllText("Config.txt")).BackupPath;
+            bool flag = backupPath.Length == 0;
+            if (flag)
+            {
+                backupPath = Environment.CurrentDirectory + "\\DayZBackup";
+            }
+            Util.Util.BackupPath = backupPath;
+            string path = Util.Util.ServerPath + "\\DZSA";
+            bool flag2 = Directory.Exists(path);
+            if (flag2)
+            {
+                Util.Util.DirectoryCopy(path, Environment.CurrentDirectory, false);
+            }
+            Util.Util.PrintDebug("[Version] Version: " + Util.Util.AppVersion, Util.Util.MessageColor.Green);
+            Util.Util.PrintDebug("[SteamCMD] Preparing repository..", Util.Util.MessageColor.Yellow);
+
+            Util.Util.PrintDebug("[Tasks] SendHook", Util.Util.MessageColor.Yellow);
+            await Util.Util.SendHook("Normal Start", "Server update is ready!", Util.Util.MessageColor.Green, false);
+
+            Util.Util.PrintDebug("[SteamCMD] Downloading server update..", Util.Util.MessageColor.Green);
+
+            string cmd = "+force_install_dir \"" + Util.Util.ServerPath + "\"" + " +login anonymous" + " +app_update " + ConfigClass.AppID;
+            bool flag4 = Util.Util.modValidate && Util.Util.Mods.Count > 0;
+            if (flag4)
+            {
+                string str = "";
+                foreach (uint num in Util.Util.Mods)
+                {
+                    str = str + "+workshop_download_item " + ConfigClass.GameID.ToString() + " " + num.ToString() + " validate ";
+                }
+                cmd += str;
+            }
+            else
+            {
+                bool flag5 = Util.Util.Mods.Count > 0;
+                if (flag5)
+                {
+                    string str2 = "";
+                    foreach (uint num2 in Util.Util.Mods)
+                    {
+                        str2 = str2 + "+workshop_download_item " + ConfigClass.GameID.ToString() + " " + num2.ToString() + " ";
+                    }
+                    cmd += str2;
+                }
+            }
+            cmd += "+quit";
+            Util.Util.PrintDebug(cmd);
+            Process process = new Process
+            {
+                EnableRaisingEvents = true,
+                StartInfo =
+                {
+                    WindowStyle = ProcessWindowStyle.Minimized,
+                    FileName = "steamcmd.exe",
+                    Arguments = cmd
+                }
+            };
+
+            process.Start();
+            process.WaitForExit();
+
+            Util.Util.PrintDebug("[SyncFiles] Synchronizing files", Util.Util.MessageColor.Yellow);
+            string targetPath = Util.Util.ServerPath + "\\steamapps\\workshop\\content-defaults\\" + ConfigClass.GameID.ToString();
+            List<uint> mods = Util.Util.Mods;
+            foreach (uint num3 in mods)
+            {
+                bool flag6 = Util.Util.FileExist("meta.cpp", targetPath + "\\" + num3.ToString());
+                if (flag6)
+                {
+                    Util.Util.PrintDebug("[SyncFiles] Updating mod " + num3.ToString(), Util.Util.MessageColor.Yellow);
+                    Util.Util.DirectoryCopy(targetPath + "\\" + num3.ToString(), Util.Util.ServerPath, true);
+                }
+            }
+
+            Util.Util.PrintDebug("[Server] Updated.");
+
+            Program.ServerStatus = Program.ServerStatusType.Shutdown;
+
+            Util.Util.PrintDebug("[Setup] Trying to connect to RCon.");
+
+            Thread.Sleep(3000);
+
+            await Util.Util.CheckRCon();
+
+            if (Util.Util.IsRConConnected)
+            {
+                Util.Util.PrintDebug("[RCon] Connection successfully.");
+                await Util.Util.LockServer();
+
+                Util.Util.SetLog("[Server] _____ DayZ Server START _____");
+
+                bool start = false;
+                while (!start)
+                {
+                    DateTime time = DateTime.Now;
+
+                    foreach (int num4 in Util.Util.RestartTimes)
+                    {
+                        if (time.Hour == num4 && time.Minute == 0)
+                        {
+                            Program.ServerStatus = Program.ServerStatusType.Shutdown;
+                            start = true;
+                        }
+                    }
+                    if (File.Exists(Util.Util.ServerPath + "\\shutdown.now"))
+                    {
+                        Program.ServerStatus = Program.ServerStatusType.Shutdown;
+                        start = true;
+                        File.Delete(Util.Util.ServerPath + "\\shutdown.now");
+                    }
+
+                    await Task.Delay(1000);
+                }
+
+                await Util.Util.Announcement("The server will restart in a few seconds.");
+                await Task.Delay(10000);
+            }
+        }
+
+        internal class ConfigClass
+        {
+            [JsonIgnore]
+            public static uint AppID;
+
+            [JsonIgnore]
+            public static uint GameID;
+
+            public ConfigClass(string backupPath, List<int> restartTimes, List<uint> modIDs, bool validate, string announce, bool webHook, string webHookAddress, List<string> ownerList, uint appId, uint gameId, int playersToRestart, bool nameAlert)
+            {
+                BackupPath = backupPath;
+                RestartTimes = restartTimes;
+                ModIDs = modIDs;
+                Validate = validate;
+                AnnouncementMessage = announce;
+                WebHook = webHook;
+                Webhook = webHookAddress;
+                OwnerIDs = ownerList;
+                AppID = appId;
+                GameID = gameId;
+                PlayersToRestart = playersToRestart;
+                NameAlert = nameAlert;
+            }
+
+            public string BackupPath { get; set; }
+            public List<int> RestartTimes { get; set; }
+            public List<uint> ModIDs { get; set; }
+            public bool Validate { get; set; }
+            public string AnnouncementMessage { get; set; }
+            public bool WebHook { get; set; }
+            public static string Webhook { get; set; }
+            public static List<string> OwnerIDs { get; set; }
+            public int PlayersToRestart { get; set; }
+            public bool NameAlert { get; set; }
+        }
+    }
+}

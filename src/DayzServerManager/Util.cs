@@ -1,0 +1,304 @@
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Net.Http;
+using System.Threading.Tasks;
+using BytexDigital.BattlEye.Rcon;
+using BytexDigital.BattlEye.Rcon.Domain;
+using DayzServerManager;
+using Newtonsoft.Json;
+
+namespace DayzServerManager.Util
+{
+    public static class Util
+    {
+        public static string AppVersion = "1.0.0";
+        public static bool IsFilesSet;
+        public static string ServerPath;
+        public static List<uint> Mods = new List<uint>();
+        public static bool modValidate;
+        public static bool IsServerRunning;
+        public static bool IsRConConnected;
+        public static bool LogFileInstalled;
+        public static List<int> RestartTimes = new List<int>();
+        public static List<Player> OnlinePlayers = new List<Player>();
+        public static string BackupPath;
+        public static bool NameAlert;
+        public static int NameAlertCount;
+
+        /// <summary>
+        /// Prints a debug message to the console.
+        /// </summary>
+        /// <param name="message">Message for console.</param>
+        /// <param name="color">Color for information (Default is white)</param>
+        public static void PrintDebug(string message, MessageColor color = MessageColor.White)
+        {
+            DateTime now = DateTime.Now;
+            string text = "[" + now.Hour.ToString("D2") + ":" + now.Minute.ToString("D2") + ":" + now.Second.ToString("D2") + "] ";
+            switch (color)
+            {
+                case MessageColor.Green:
+                    Console.ForegroundColor = ConsoleColor.Green;
+                    break;
+                case MessageColor.Red:
+                    Console.ForegroundColor = ConsoleColor.DarkRed;
+                    break;
+                case MessageColor.Yellow:
+                    Console.ForegroundColor = ConsoleColor.DarkYellow;
+                    break;
+                default:
+                    Console.ForegroundColor = ConsoleColor.White;
+                    break;
+            }
+            Console.WriteLine(text + message);
+            Console.ForegroundColor = ConsoleColor.White;
+        }
+
+        /// <summary>
+        /// Prints the status of the server program
+        /// </summary>
+        public static void StatusPrinter()
+        {
+            string outputMessage =
+                $"[ DayZ Server Manager ]\n" +
+                $"> Version: {Util.AppVersion}\n" +
+                $"> Server Folder: {Util.ServerPath}\n" +
+                $"> Online Players: {Util.OnlinePlayers.Count}\n" +
+                $"> Restart Times: {string.Join(", ", Util.RestartTimes)}\n" +
+                $"> Mod IDs: {string.Join(", ", Util.Mods)}\n" +
+                $"> RCon Status: {(Util.IsRConConnected ? "Connected" : "Disconnected")}\n" +
+                $"> Server Update [Admin Command]: {(Util.IsServerRunning ? "Cannot update while running!" : "Ready.")}";
+
+            Console.Clear();
+            PrintDebug(outputMessage);
+        }
+        public static void SetLog(string logMessage)
+        {
+            if (!Directory.Exists(Environment.CurrentDirectory + "\\DayZServerControlLog"))
+            {
+                Directory.CreateDirectory(Environment.CurrentDirectory + "\\DayZServerControlLog");
+            }
+            if (!File.Exists(Environment.CurrentDirectory + "\\DayZServerControlLog\\Log-" + DateTime.Now.ToString("dd.MM.yyyy") + ".txt"))
+            {
+                File.Create(Environment.CurrentDirectory + "\\DayZServerControlLog\\Log-" + DateTime.Now.ToString("dd.MM.yyyy") + ".txt").Close();
+            }
+            string text;
+            DateTime now = DateTime.Now;
+            text = "[" + now.Hour.ToString("D2") + ":" + now.Minute.ToString("D2") + ":" + now.Second.ToString("D2") + "] ";
+            File.AppendAllText(Environment.CurrentDirectory + "\\DayZServerControlLog\\Log-" + DateTime.Now.ToString("dd.MM.yyyy") + ".txt", text + logMessage + "\n");
+        }
+
+        public static async Task SendHook(
+            string title,
+            string message,
+            Util.MessageColor messageColor = Util.MessageColor.White,
+            bool canMention = false)
+        {
+            bool flag = string.IsNullOrEmpty(Program.ConfigClass.Webhook);
+            if (!flag)
+            {
+                HttpClient httpClient = new HttpClient();
+                string text;
+                switch (messageColor)
+                {
+                    case Util.MessageColor.Green:
+                        text = "65280";
+                        break;
+                    case Util.MessageColor.Red:
+                        text = "16726344";
+                        break;
+                    case Util.MessageColor.Yellow:
+                        text = "16767312";
+                        break;
+                    default:
+                        text = "15198183";
+                        break;
+                }
+                string text2 = text;
+                List<string> ownerIDs = Program.ConfigClass.OwnerIDs;
+                bool flag2 = ownerIDs == null || ownerIDs.Count == 0;
+                if (flag2)
+                {
+                    canMention = false;
+                }
+
+                string text3;
+                string text4;
+                if (!canMention)
+                {
+                    text3 = title;
+                    text4 = message;
+                }
+                else
+                {
+                    text3 = title;
+                    string[] arrayOwner = Program.ConfigClass.OwnerIDs.ToArray();
+                    text4 = string.Join(" ", arrayOwner) + " " + message;
+                }
+                List<object> list = new List<object>();
+                Dictionary<string, object> item = new Dictionary<string, object>();
+                item.Add("title", text3);
+                item.Add("description", text4);
+                bool flag3 = text2 != null;
+                if (flag3)
+                {
+                    item.Add("color", text2);
+                }
+
+                list.Add(item);
+                string requestUri = Program.ConfigClass.Webhook;
+                FormUrlEncodedContent content = new FormUrlEncodedContent(new Dictionary<string, string>
+                {
+                    {
+                        "content",
+                        ""
+                    },
+                    {
+                        "embeds",
+                        JsonConvert.SerializeObject(list)
+                    }
+                });
+                await httpClient.PostAsync(requestUri, content);
+            }
+        }
+        public static void DirectoryCopy(string sourceDirectoryName, string targetDirectoryName, bool copySubDirectories)
+        {
+            string str1 = Path.Combine(targetDirectoryName, sourceDirectoryName.Substring(sourceDirectoryName.LastIndexOf("\\")+1));
+            DirectoryInfo directory = new DirectoryInfo(sourceDirectoryName);
+            DirectoryInfo directoryInfo1 = new DirectoryInfo(str1);
+            if (!directoryInfo1.Exists)
+            {
+                directoryInfo1.Create();
+            }
+
+            FileInfo[] files = directory.GetFiles();
+            foreach (FileInfo fileInfo in files)
+            {
+                string path = Path.Combine(str1, fileInfo.Name);
+                fileInfo.CopyTo(path, false);
+            }
+            if (!copySubDirectories)
+                return;
+
+            DirectoryInfo[] directories = directory.GetDirectories();
+            foreach (DirectoryInfo directoryInfo2 in directories)
+            {
+                DirectoryCopy(directoryInfo2.FullName, str1, true);
+            }
+        }
+
+        public static bool FileExist(string fileName, string path = null)
+        {
+
+            if(path != null)
+                return File.Exists(path + "\\" + fileName);
+
+            return File.Exists(ServerPath + "\\" + fileName);
+        }
+
+        public static void Backup(string _sourcePath, string _targetPath)
+        {
+            string sourcePath = _sourcePath == null ? Util.ServerPath : _sourcePath;
+            string targetPath = _targetPath == null ? Util.BackupPath : _targetPath;
+            string str = targetPath + "\\" + "Backup-" + DateTime.Now.ToString("dd.MM.yyyy-HH.mm.ss");
+            PrintDebug("[Backup] " + str, Util.MessageColor.Green);
+            SetLog("[Backup] " + str);
+            DirectoryCopy(sourcePath, str, false);
+        }
+
+        public static async Task SetFiles()
+        {
+            if (Directory.GetFiles(ServerPath, "steamcmd.zip").Length != 0)
+            {
+                File.Delete(ServerPath + "\\steamcmd.zip");
+            }
+
+            PrintDebug("[Setup] Downloading SteamCMD...", Util.MessageColor.Green);
+            SetLog("[Setup] Downloading SteamCMD...");
+
+            HttpClient _httpClient = new HttpClient();
+            HttpRequestMessage httpRequestMessage = new HttpRequestMessage(HttpMethod.Get, "https://steamcdn-a.akamaihd.net/client/installer/steamcmd.zip");
+            HttpResponseMessage response = _httpClient.SendAsync(httpRequestMessage).Result;
+            string filesPath = ServerPath + "\\steamcmd.zip";
+            FileStream writerpublic = File.Open(filesPath, FileMode.OpenOrCreate);
+
+            await response.Content.CopyToAsync(writerpublic);
+            writerpublic.Close();
+
+            System.IO.Compression.ZipFile.ExtractToDirectory(ServerPath + "\\steamcmd.zip", ServerPath);
+            File.Delete(ServerPath + "\\steamcmd.zip");
+
+            PrintDebug("[SteamCMD Setup] SteamCMD downloaded.", Util.MessageColor.Green);
+            SetLog("[SteamCMD Setup] SteamCMD downloaded.");
+
+            IsFilesSet = true;
+        }
+
+        public static bool ProcessIsRunning(string processName)
+        {
+            Process[] processes = Process.GetProcessesByName(processName);
+            return processes.Length > 1;
+        }
+        public static void KillProcess(string processName)
+        {
+            Process[] processes = Process.GetProcessesByName(processName);
+        }
+
+        public static async Task CheckServer()
+        {
+            PrintDebug("[Server] Checking server status..", Util.MessageColor.Yellow);
+            SetLog("[Server] Checking server status..");
+            var procList = Process.GetProcesses();
+            IsServerRunning = procList.Any(x => x.ProcessName.Contains("DayZServer"));
+        }
+
+        public static async Task UpdateServer()
+        {
+        }
+
+        public static async Task CheckRCon()
+        {
+            PrintDebug("[RCon] Checking connection..", Util.MessageColor.Yellow);
+            SetLog("[RCon] Checking connection..");
+            IsRConConnected = false;
+        }
+
+        public static async Task GetPlayers()
+        {
+        }
+
+        public static async Task KickPlayer(int playerIndex, string reason = null)
+        {
+        }
+
+        public static async Task BanPlayer(int playerIndex, int time = 0, string reason = null)
+        {
+        }
+
+        public static async Task LockServer()
+        {
+        }
+
+        public static async Task Announcement(string message)
+        {
+        }
+
+        public static async Task SendPrivateMessage(int id, string message)
+        {
+        }
+
+        public static async Task ShutDown()
+        {
+        }
+
+        public enum MessageColor
+        {
+            White = 0,
+            Green = 1,
+            Yellow = 2,
+            Red = 3
+        }
+    }
+}
