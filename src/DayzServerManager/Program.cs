@@ -26,14 +26,20 @@ namespace DayzServerManager
         {
             await Util.Util.CheckServer();
 
-            string backupPath = JsonConvert.DeserializeObject<Program.ConfigClass>(File.ReadAllText("Config.txt")).BackupPath;
+            Program.ConfigClass config = JsonConvert.DeserializeObject<Program.ConfigClass>(File.ReadAllText("Config.txt"));
+            string backupPath = config.BackupPath;
             bool flag = backupPath.Length == 0;
             if (flag)
             {
-                backupPath = Environment.CurrentDirectory + "\\DayZBackup";
+                backupPath = Environment.CurrentDirectory + "/DayZBackup";
             }
             Util.Util.BackupPath = backupPath;
-            string path = Util.Util.ServerPath + "\\DZSA";
+            Util.Util.ServerPath = config.ServerPath;
+            Util.Util.RestartTimes = config.RestartTimes;
+            Util.Util.Mods = config.ModIDs;
+            Util.Util.modValidate = config.Validate;
+            Util.Util.NameAlert = config.NameAlert;
+            string path = Util.Util.ServerPath + "/DZSA";
             bool flag2 = Directory.Exists(path);
             if (flag2)
             {
@@ -45,9 +51,11 @@ namespace DayzServerManager
             Util.Util.PrintDebug("[Tasks] SendHook", Util.Util.MessageColor.Yellow);
             await Util.Util.SendHook("Normal Start", "Server update is ready!", Util.Util.MessageColor.Green, false);
 
+            Util.Util.Backup(null, null);
+
             Util.Util.PrintDebug("[SteamCMD] Downloading server update..", Util.Util.MessageColor.Green);
 
-            string cmd = "+force_install_dir \"" + Util.Util.ServerPath + "\"" + " +login anonymous" + " +app_update " + ConfigClass.AppID;
+            string cmd = "+force_install_dir \"" + Util.Util.ServerPath + "\"" + " +login anonymous" + " +app_update " + ConfigClass.AppID + " ";
             bool flag4 = Util.Util.modValidate && Util.Util.Mods.Count > 0;
             if (flag4)
             {
@@ -88,15 +96,15 @@ namespace DayzServerManager
             process.WaitForExit();
 
             Util.Util.PrintDebug("[SyncFiles] Synchronizing files", Util.Util.MessageColor.Yellow);
-            string targetPath = Util.Util.ServerPath + "\\steamapps\\workshop\\content-defaults\\" + ConfigClass.GameID.ToString();
+            string targetPath = Util.Util.ServerPath + "/steamapps/workshop/content/" + ConfigClass.GameID.ToString();
             List<uint> mods = Util.Util.Mods;
             foreach (uint num3 in mods)
             {
-                bool flag6 = Util.Util.FileExist("meta.cpp", targetPath + "\\" + num3.ToString());
+                bool flag6 = Util.Util.FileExist("meta.cpp", targetPath + "/" + num3.ToString());
                 if (flag6)
                 {
                     Util.Util.PrintDebug("[SyncFiles] Updating mod " + num3.ToString(), Util.Util.MessageColor.Yellow);
-                    Util.Util.DirectoryCopy(targetPath + "\\" + num3.ToString(), Util.Util.ServerPath, true);
+                    Util.Util.DirectoryCopy(targetPath + "/" + num3.ToString(), Util.Util.ServerPath, true);
                 }
             }
 
@@ -130,11 +138,11 @@ namespace DayzServerManager
                             start = true;
                         }
                     }
-                    if (File.Exists(Util.Util.ServerPath + "\\shutdown.now"))
+                    if (File.Exists(Util.Util.ServerPath + "/shutdown.now"))
                     {
                         Program.ServerStatus = Program.ServerStatusType.Shutdown;
                         start = true;
-                        File.Delete(Util.Util.ServerPath + "\\shutdown.now");
+                        File.Delete(Util.Util.ServerPath + "/shutdown.now");
                     }
 
                     await Task.Delay(1000);
@@ -179,6 +187,7 @@ namespace DayzServerManager
             public static List<string> OwnerIDs { get; set; }
             public int PlayersToRestart { get; set; }
             public bool NameAlert { get; set; }
+            public string ServerPath { get; set; }
         }
     }
 }

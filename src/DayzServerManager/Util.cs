@@ -76,18 +76,18 @@ namespace DayzServerManager.Util
         }
         public static void SetLog(string logMessage)
         {
-            if (!Directory.Exists(Environment.CurrentDirectory + "\\DayZServerControlLog"))
+            if (!Directory.Exists(Environment.CurrentDirectory + "/DayZServerControlLog"))
             {
-                Directory.CreateDirectory(Environment.CurrentDirectory + "\\DayZServerControlLog");
+                Directory.CreateDirectory(Environment.CurrentDirectory + "/DayZServerControlLog");
             }
-            if (!File.Exists(Environment.CurrentDirectory + "\\DayZServerControlLog\\Log-" + DateTime.Now.ToString("dd.MM.yyyy") + ".txt"))
+            if (!File.Exists(Environment.CurrentDirectory + "/DayZServerControlLog/Log-" + DateTime.Now.ToString("dd.MM.yyyy") + ".txt"))
             {
-                File.Create(Environment.CurrentDirectory + "\\DayZServerControlLog\\Log-" + DateTime.Now.ToString("dd.MM.yyyy") + ".txt").Close();
+                File.Create(Environment.CurrentDirectory + "/DayZServerControlLog/Log-" + DateTime.Now.ToString("dd.MM.yyyy") + ".txt").Close();
             }
             string text;
             DateTime now = DateTime.Now;
             text = "[" + now.Hour.ToString("D2") + ":" + now.Minute.ToString("D2") + ":" + now.Second.ToString("D2") + "] ";
-            File.AppendAllText(Environment.CurrentDirectory + "\\DayZServerControlLog\\Log-" + DateTime.Now.ToString("dd.MM.yyyy") + ".txt", text + logMessage + "\n");
+            File.AppendAllText(Environment.CurrentDirectory + "/DayZServerControlLog/Log-" + DateTime.Now.ToString("dd.MM.yyyy") + ".txt", text + logMessage + "\n");
         }
 
         public static async Task SendHook(
@@ -165,7 +165,7 @@ namespace DayzServerManager.Util
         }
         public static void DirectoryCopy(string sourceDirectoryName, string targetDirectoryName, bool copySubDirectories)
         {
-            string str1 = Path.Combine(targetDirectoryName, sourceDirectoryName.Substring(sourceDirectoryName.LastIndexOf("\\")+1));
+            string str1 = Path.Combine(targetDirectoryName, Path.GetFileName(sourceDirectoryName));
             DirectoryInfo directory = new DirectoryInfo(sourceDirectoryName);
             DirectoryInfo directoryInfo1 = new DirectoryInfo(str1);
             if (!directoryInfo1.Exists)
@@ -177,7 +177,7 @@ namespace DayzServerManager.Util
             foreach (FileInfo fileInfo in files)
             {
                 string path = Path.Combine(str1, fileInfo.Name);
-                fileInfo.CopyTo(path, false);
+                fileInfo.CopyTo(path, true);
             }
             if (!copySubDirectories)
                 return;
@@ -193,16 +193,16 @@ namespace DayzServerManager.Util
         {
 
             if(path != null)
-                return File.Exists(path + "\\" + fileName);
+                return File.Exists(path + "/" + fileName);
 
-            return File.Exists(ServerPath + "\\" + fileName);
+            return File.Exists(ServerPath + "/" + fileName);
         }
 
         public static void Backup(string _sourcePath, string _targetPath)
         {
             string sourcePath = _sourcePath == null ? Util.ServerPath : _sourcePath;
             string targetPath = _targetPath == null ? Util.BackupPath : _targetPath;
-            string str = targetPath + "\\" + "Backup-" + DateTime.Now.ToString("dd.MM.yyyy-HH.mm.ss");
+            string str = targetPath + "/" + "Backup-" + DateTime.Now.ToString("dd.MM.yyyy-HH.mm.ss");
             PrintDebug("[Backup] " + str, Util.MessageColor.Green);
             SetLog("[Backup] " + str);
             DirectoryCopy(sourcePath, str, false);
@@ -212,7 +212,7 @@ namespace DayzServerManager.Util
         {
             if (Directory.GetFiles(ServerPath, "steamcmd.zip").Length != 0)
             {
-                File.Delete(ServerPath + "\\steamcmd.zip");
+                File.Delete(ServerPath + "/steamcmd.zip");
             }
 
             PrintDebug("[Setup] Downloading SteamCMD...", Util.MessageColor.Green);
@@ -221,14 +221,14 @@ namespace DayzServerManager.Util
             HttpClient _httpClient = new HttpClient();
             HttpRequestMessage httpRequestMessage = new HttpRequestMessage(HttpMethod.Get, "https://steamcdn-a.akamaihd.net/client/installer/steamcmd.zip");
             HttpResponseMessage response = _httpClient.SendAsync(httpRequestMessage).Result;
-            string filesPath = ServerPath + "\\steamcmd.zip";
+            string filesPath = ServerPath + "/steamcmd.zip";
             FileStream writerpublic = File.Open(filesPath, FileMode.OpenOrCreate);
 
             await response.Content.CopyToAsync(writerpublic);
             writerpublic.Close();
 
-            System.IO.Compression.ZipFile.ExtractToDirectory(ServerPath + "\\steamcmd.zip", ServerPath);
-            File.Delete(ServerPath + "\\steamcmd.zip");
+            System.IO.Compression.ZipFile.ExtractToDirectory(ServerPath + "/steamcmd.zip", ServerPath);
+            File.Delete(ServerPath + "/steamcmd.zip");
 
             PrintDebug("[SteamCMD Setup] SteamCMD downloaded.", Util.MessageColor.Green);
             SetLog("[SteamCMD Setup] SteamCMD downloaded.");
