@@ -4,5 +4,13 @@ namespace BytexDigital.BattlEye.Rcon.Domain
 {
     public class Player
     {
+        public Player(int id, string name)
+        {
+            Id = id;
+            Name = name;
+        }
+
+        public int Id { get; }
+        public string Name { get; }
     }
 }
