@@ -39,6 +39,8 @@ namespace DayzServerManager
             Util.Util.Mods = config.ModIDs;
             Util.Util.modValidate = config.Validate;
             Util.Util.NameAlert = config.NameAlert;
+            Util.Util.RConPort = config.RConPort;
+            Util.Util.RConPassword = config.RConPassword;
             string path = Util.Util.ServerPath + "/DZSA";
             bool flag2 = Directory.Exists(path);
             if (flag2)
@@ -150,6 +152,7 @@ namespace DayzServerManager
 
                 await Util.Util.Announcement("The server will restart in a few seconds.");
                 await Task.Delay(10000);
+                await Util.Util.ShutDown();
             }
         }
 
@@ -188,6 +191,8 @@ namespace DayzServerManager
             public int PlayersToRestart { get; set; }
             public bool NameAlert { get; set; }
             public string ServerPath { get; set; }
+            public int RConPort { get; set; }
+            public string RConPassword { get; set; }
         }
     }
 }

@@ -27,6 +27,9 @@ namespace DayzServerManager.Util
         public static string BackupPath;
         public static bool NameAlert;
         public static int NameAlertCount;
+        public static int RConPort;
+        public static string RConPassword;
+        private static RconClient rconClient;
 
         /// <summary>
         /// Prints a debug message to the console.
@@ -244,6 +247,10 @@ namespace DayzServerManager.Util
         public static void KillProcess(string processName)
         {
             Process[] processes = Process.GetProcessesByName(processName);
+            foreach (Process process in processes)
+            {
+                process.Kill();
+            }
         }
 
         public static async Task CheckServer()
@@ -262,35 +269,43 @@ namespace DayzServerManager.Util
         {
             PrintDebug("[RCon] Checking connection..", Util.MessageColor.Yellow);
             SetLog("[RCon] Checking connection..");
-            IsRConConnected = false;
+            rconClient = new RconClient("127.0.0.1", RConPort, RConPassword);
+            IsRConConnected = await rconClient.ConnectAsync();
         }
 
         public static async Task GetPlayers()
         {
+            OnlinePlayers = await rconClient.FetchPlayersAsync();
         }
 
         public static async Task KickPlayer(int playerIndex, string reason = null)
         {
+            await rconClient.SendCommandAsync("kick " + playerIndex + " " + reason);
         }
 
         public static async Task BanPlayer(int playerIndex, int time = 0, string reason = null)
         {
+            await rconClient.SendCommandAsync("ban " + playerIndex + " " + time + " " + reason);
         }
 
         public static async Task LockServer()
         {
+            await rconClient.SendCommandAsync("#lock");
         }
 
         public static async Task Announcement(string message)
         {
+            await rconClient.SendCommandAsync("say -1 " + message);
         }
 
         public static async Task SendPrivateMessage(int id, string message)
         {
+            await rconClient.SendCommandAsync("say " + id + " " + message);
         }
 
         public static async Task ShutDown()
         {
+            await rconClient.SendCommandAsync("#shutdown");
         }
 
         public enum MessageColor
