@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Threading.Tasks;
@@ -49,18 +50,34 @@ namespace DayzServerManager.Tests
             }));
         }
 
+        static Process StartServer(int port, params string[] players)
+        {
+            ProcessStartInfo start = new ProcessStartInfo(Path.Combine(AppContext.BaseDirectory, "DayZServer"))
+            {
+                RedirectStandardOutput = true
+            };
+            foreach (string argument in new[] { port.ToString(), "secret" }.Concat(players))
+                start.ArgumentList.Add(argument);
+            Process server = Process.Start(start);
+            server.StandardOutput.ReadLine();
+            return server;
+        }
+
         [Fact]
-        public async Task StartBacksUpUpdatesAndSyncsTheMods()
+        public async Task StartUpdatesSyncsModsAndRestartsTheServer()
         {
             string work = NewFolder(), server = Path.Combine(work, "server");
             Directory.CreateDirectory(server + "/DZSA");
             File.WriteAllText(server + "/serverDZ.cfg", "hostname = \"test\";");
             File.WriteAllText(server + "/DZSA/DZSALModServer.exe", "");
+            File.WriteAllText(server + "/shutdown.now", "");
+            int port = FreePort();
+            Process dayz = StartServer(port);
             (string address, Task<string> hook) = Webhook();
             File.WriteAllText(work + "/Config.txt", JsonConvert.SerializeObject(new
             {
                 ServerPath = server, BackupPath = "", RestartTimes = new[] { 6 }, ModIDs = new[] { 111, 222 }, Validate = true,
-                webHookAddress = address, ownerList = new string[0], appId = 223350, gameId = 221100
+                webHookAddress = address, ownerList = new string[0], appId = 223350, gameId = 221100, RConPort = port, RConPassword = "secret"
             }));
             ProcessStartInfo start = new ProcessStartInfo(Path.Combine(AppContext.BaseDirectory, "DayzServerManager"))
             {
@@ -68,8 +85,8 @@ namespace DayzServerManager.Tests
             };
             start.Environment["PATH"] = Stubs + ":" + Environment.GetEnvironmentVariable("PATH");
             Process manager = Process.Start(start);
-            string output = await manager.StandardOutput.ReadToEndAsync();
-            manager.WaitForExit();
+            Assert.True(manager.WaitForExit(60000));
+            string output = manager.StandardOutput.ReadToEnd();
 
             Assert.Contains("app_update 223350", output);
             foreach (string mod in new[] { "111", "222" })
@@ -81,7 +98,9 @@ namespace DayzServerManager.Tests
             Assert.True(File.Exists(work + "/DZSA/DZSALModServer.exe"));
             Assert.Single(Directory.GetFiles(work + "/DayZBackup", "serverDZ.cfg", SearchOption.AllDirectories));
             Assert.Contains("\"title\":\"Normal Start\"", await hook);
-            Assert.True(File.Exists(work + "/DayZServerControlLog/Log-" + DateTime.Now.ToString("dd.MM.yyyy") + ".txt"));
+            Assert.Contains("DayZ Server START", File.ReadAllText(work + "/DayZServerControlLog/Log-" + DateTime.Now.ToString("dd.MM.yyyy") + ".txt"));
+            Assert.True(dayz.WaitForExit(5000));
+            Assert.Equal("#lock\nsay -1 The server will restart in a few seconds.\n#shutdown\n", await dayz.StandardOutput.ReadToEndAsync());
         }
 
         [Fact]
@@ -124,6 +143,44 @@ namespace DayzServerManager.Tests
             Util.Util.StatusPrinter();
             Assert.Contains("> Mod IDs: 111, 222", output.ToString());
             Assert.Contains("> Restart Times: 6, 18", output.ToString());
+        }
+    
+        [Fact]
+        public async Task RConLogsInAndRunsTheAdminCalls()
+        {
+            int port = FreePort();
+            Process server = StartServer(port, "Alice", "Bob", "Carol");
+            Util.Util.RConPort = port;
+            Util.Util.RConPassword = "wrong";
+            await Util.Util.CheckRCon();
+            Assert.False(Util.Util.IsRConConnected);
+
+            Util.Util.RConPassword = "secret";
+            await Util.Util.CheckRCon();
+            Assert.True(Util.Util.IsRConConnected);
+            await Util.Util.CheckServer();
+            Assert.True(Util.Util.IsServerRunning);
+            await Util.Util.GetPlayers();
+            Assert.Equal(new[] { "Alice", "Bob", "Carol" }, Util.Util.OnlinePlayers.Select(player => player.Name));
+            await Util.Util.KickPlayer(0, "afk");
+            await Util.Util.BanPlayer(1, 0, "cheating");
+            await Util.Util.SendPrivateMessage(2, "hello");
+            await Util.Util.GetPlayers();
+            Assert.Equal("Carol", Assert.Single(Util.Util.OnlinePlayers).Name);
+            await Util.Util.ShutDown();
+            Assert.True(server.WaitForExit(5000));
+            Assert.Contains("say 2 hello\n", await server.StandardOutput.ReadToEndAsync());
+        }
+
+        [Fact]
+        public void KillProcessEndsTheProcessesOfThatName()
+        {
+            string name = "dsm" + Random.Shared.Next(100000, 1000000);
+            string copy = Path.Combine(NewFolder(), name);
+            File.Copy("/bin/sleep", copy);
+            Process process = Process.Start(copy, "60");
+            Util.Util.KillProcess(name);
+            Assert.True(process.WaitForExit(5000));
         }
     }
 }
