@@ -4,13 +4,11 @@ namespace BytexDigital.BattlEye.Rcon.Domain
 {
     public class Player
     {
-        public Player(int id, string name)
+        public Player(string name)
         {
-            Id = id;
             Name = name;
         }
 
-        public int Id { get; }
         public string Name { get; }
     }
 }

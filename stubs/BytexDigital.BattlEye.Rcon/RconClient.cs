@@ -65,9 +65,9 @@ namespace BytexDigital.BattlEye.Rcon
             {
                 // [#] [IP Address]:[Port] [Ping] [GUID] [Name]
                 string[] cells = line.Trim().Split(' ', 5, StringSplitOptions.RemoveEmptyEntries);
-                if (cells.Length == 5 && int.TryParse(cells[0], out int id))
+                if (cells.Length == 5 && int.TryParse(cells[0], out _))
                 {
-                    players.Add(new Player(id, cells[4].Replace(" (Lobby)", "")));
+                    players.Add(new Player(cells[4].Replace(" (Lobby)", "")));
                 }
             }
             return players;
