@@ -28,8 +28,7 @@ namespace DayzServerManager
 
             Program.ConfigClass config = JsonConvert.DeserializeObject<Program.ConfigClass>(File.ReadAllText("Config.txt"));
             string backupPath = config.BackupPath;
-            bool flag = backupPath.Length == 0;
-            if (flag)
+            if (backupPath.Length == 0)
             {
                 backupPath = Environment.CurrentDirectory + "/DayZBackup";
             }
@@ -42,8 +41,7 @@ namespace DayzServerManager
             Util.Util.RConPort = config.RConPort;
             Util.Util.RConPassword = config.RConPassword;
             string path = Util.Util.ServerPath + "/DZSA";
-            bool flag2 = Directory.Exists(path);
-            if (flag2)
+            if (Directory.Exists(path))
             {
                 Util.Util.DirectoryCopy(path, Environment.CurrentDirectory, false);
             }
@@ -58,27 +56,25 @@ namespace DayzServerManager
             Util.Util.PrintDebug("[SteamCMD] Downloading server update..", Util.Util.MessageColor.Green);
 
             string cmd = "+force_install_dir \"" + Util.Util.ServerPath + "\"" + " +login anonymous" + " +app_update " + ConfigClass.AppID + " ";
-            bool flag4 = Util.Util.modValidate && Util.Util.Mods.Count > 0;
-            if (flag4)
+            if (Util.Util.modValidate && Util.Util.Mods.Count > 0)
             {
-                string str = "";
-                foreach (uint num in Util.Util.Mods)
+                string workshopItems = "";
+                foreach (uint modId in Util.Util.Mods)
                 {
-                    str = str + "+workshop_download_item " + ConfigClass.GameID.ToString() + " " + num.ToString() + " validate ";
+                    workshopItems = workshopItems + "+workshop_download_item " + ConfigClass.GameID.ToString() + " " + modId.ToString() + " validate ";
                 }
-                cmd += str;
+                cmd += workshopItems;
             }
             else
             {
-                bool flag5 = Util.Util.Mods.Count > 0;
-                if (flag5)
+                if (Util.Util.Mods.Count > 0)
                 {
-                    string str2 = "";
-                    foreach (uint num2 in Util.Util.Mods)
+                    string workshopItems = "";
+                    foreach (uint modId in Util.Util.Mods)
                     {
-                        str2 = str2 + "+workshop_download_item " + ConfigClass.GameID.ToString() + " " + num2.ToString() + " ";
+                        workshopItems = workshopItems + "+workshop_download_item " + ConfigClass.GameID.ToString() + " " + modId.ToString() + " ";
                     }
-                    cmd += str2;
+                    cmd += workshopItems;
                 }
             }
             cmd += "+quit";
@@ -98,15 +94,13 @@ namespace DayzServerManager
             process.WaitForExit();
 
             Util.Util.PrintDebug("[SyncFiles] Synchronizing files", Util.Util.MessageColor.Yellow);
-            string targetPath = Util.Util.ServerPath + "/steamapps/workshop/content/" + ConfigClass.GameID.ToString();
-            List<uint> mods = Util.Util.Mods;
-            foreach (uint num3 in mods)
+            string workshopPath = Util.Util.ServerPath + "/steamapps/workshop/content/" + ConfigClass.GameID.ToString();
+            foreach (uint modId in Util.Util.Mods)
             {
-                bool flag6 = Util.Util.FileExist("meta.cpp", targetPath + "/" + num3.ToString());
-                if (flag6)
+                if (Util.Util.FileExist("meta.cpp", workshopPath + "/" + modId.ToString()))
                 {
-                    Util.Util.PrintDebug("[SyncFiles] Updating mod " + num3.ToString(), Util.Util.MessageColor.Yellow);
-                    Util.Util.DirectoryCopy(targetPath + "/" + num3.ToString(), Util.Util.ServerPath, true);
+                    Util.Util.PrintDebug("[SyncFiles] Updating mod " + modId.ToString(), Util.Util.MessageColor.Yellow);
+                    Util.Util.DirectoryCopy(workshopPath + "/" + modId.ToString(), Util.Util.ServerPath, true);
                 }
             }
 
@@ -127,23 +121,23 @@ namespace DayzServerManager
 
                 Util.Util.SetLog("[Server] _____ DayZ Server START _____");
 
-                bool start = false;
-                while (!start)
+                bool restart = false;
+                while (!restart)
                 {
                     DateTime time = DateTime.Now;
 
-                    foreach (int num4 in Util.Util.RestartTimes)
+                    foreach (int restartHour in Util.Util.RestartTimes)
                     {
-                        if (time.Hour == num4 && time.Minute == 0)
+                        if (time.Hour == restartHour && time.Minute == 0)
                         {
                             Program.ServerStatus = Program.ServerStatusType.Shutdown;
-                            start = true;
+                            restart = true;
                         }
                     }
                     if (File.Exists(Util.Util.ServerPath + "/shutdown.now"))
                     {
                         Program.ServerStatus = Program.ServerStatusType.Shutdown;
-                        start = true;
+                        restart = true;
                         File.Delete(Util.Util.ServerPath + "/shutdown.now");
                     }
 
