@@ -39,7 +39,7 @@ namespace DayzServerManager.Util
         public static void PrintDebug(string message, MessageColor color = MessageColor.White)
         {
             DateTime now = DateTime.Now;
-            string text = "[" + now.Hour.ToString("D2") + ":" + now.Minute.ToString("D2") + ":" + now.Second.ToString("D2") + "] ";
+            string timeStamp = "[" + now.Hour.ToString("D2") + ":" + now.Minute.ToString("D2") + ":" + now.Second.ToString("D2") + "] ";
             switch (color)
             {
                 case MessageColor.Green:
@@ -55,7 +55,7 @@ namespace DayzServerManager.Util
                     Console.ForegroundColor = ConsoleColor.White;
                     break;
             }
-            Console.WriteLine(text + message);
+            Console.WriteLine(timeStamp + message);
             Console.ForegroundColor = ConsoleColor.White;
         }
 
@@ -87,10 +87,9 @@ namespace DayzServerManager.Util
             {
                 File.Create(Environment.CurrentDirectory + "/DayZServerControlLog/Log-" + DateTime.Now.ToString("dd.MM.yyyy") + ".txt").Close();
             }
-            string text;
             DateTime now = DateTime.Now;
-            text = "[" + now.Hour.ToString("D2") + ":" + now.Minute.ToString("D2") + ":" + now.Second.ToString("D2") + "] ";
-            File.AppendAllText(Environment.CurrentDirectory + "/DayZServerControlLog/Log-" + DateTime.Now.ToString("dd.MM.yyyy") + ".txt", text + logMessage + "\n");
+            string timeStamp = "[" + now.Hour.ToString("D2") + ":" + now.Minute.ToString("D2") + ":" + now.Second.ToString("D2") + "] ";
+            File.AppendAllText(Environment.CurrentDirectory + "/DayZServerControlLog/Log-" + DateTime.Now.ToString("dd.MM.yyyy") + ".txt", timeStamp + logMessage + "\n");
         }
 
         public static async Task SendHook(
@@ -99,59 +98,51 @@ namespace DayzServerManager.Util
             Util.MessageColor messageColor = Util.MessageColor.White,
             bool canMention = false)
         {
-            bool flag = string.IsNullOrEmpty(Program.ConfigClass.Webhook);
-            if (!flag)
+            if (!string.IsNullOrEmpty(Program.ConfigClass.Webhook))
             {
                 HttpClient httpClient = new HttpClient();
-                string text;
+                string color;
                 switch (messageColor)
                 {
                     case Util.MessageColor.Green:
-                        text = "65280";
+                        color = "65280";
                         break;
                     case Util.MessageColor.Red:
-                        text = "16726344";
+                        color = "16726344";
                         break;
                     case Util.MessageColor.Yellow:
-                        text = "16767312";
+                        color = "16767312";
                         break;
                     default:
-                        text = "15198183";
+                        color = "15198183";
                         break;
                 }
-                string text2 = text;
                 List<string> ownerIDs = Program.ConfigClass.OwnerIDs;
-                bool flag2 = ownerIDs == null || ownerIDs.Count == 0;
-                if (flag2)
+                if (ownerIDs == null || ownerIDs.Count == 0)
                 {
                     canMention = false;
                 }
 
-                string text3;
-                string text4;
+                string description;
                 if (!canMention)
                 {
-                    text3 = title;
-                    text4 = message;
+                    description = message;
                 }
                 else
                 {
-                    text3 = title;
                     string[] arrayOwner = Program.ConfigClass.OwnerIDs.ToArray();
-                    text4 = string.Join(" ", arrayOwner) + " " + message;
+                    description = string.Join(" ", arrayOwner) + " " + message;
                 }
-                List<object> list = new List<object>();
-                Dictionary<string, object> item = new Dictionary<string, object>();
-                item.Add("title", text3);
-                item.Add("description", text4);
-                bool flag3 = text2 != null;
-                if (flag3)
+                List<object> embeds = new List<object>();
+                Dictionary<string, object> embed = new Dictionary<string, object>();
+                embed.Add("title", title);
+                embed.Add("description", description);
+                if (color != null)
                 {
-                    item.Add("color", text2);
+                    embed.Add("color", color);
                 }
 
-                list.Add(item);
-                string requestUri = Program.ConfigClass.Webhook;
+                embeds.Add(embed);
                 FormUrlEncodedContent content = new FormUrlEncodedContent(new Dictionary<string, string>
                 {
                     {
@@ -160,35 +151,33 @@ namespace DayzServerManager.Util
                     },
                     {
                         "embeds",
-                        JsonConvert.SerializeObject(list)
+                        JsonConvert.SerializeObject(embeds)
                     }
                 });
-                await httpClient.PostAsync(requestUri, content);
+                await httpClient.PostAsync(Program.ConfigClass.Webhook, content);
             }
         }
         public static void DirectoryCopy(string sourceDirectoryName, string targetDirectoryName, bool copySubDirectories)
         {
-            string str1 = Path.Combine(targetDirectoryName, Path.GetFileName(sourceDirectoryName));
+            string targetDirectory = Path.Combine(targetDirectoryName, Path.GetFileName(sourceDirectoryName));
             DirectoryInfo directory = new DirectoryInfo(sourceDirectoryName);
-            DirectoryInfo directoryInfo1 = new DirectoryInfo(str1);
-            if (!directoryInfo1.Exists)
+            DirectoryInfo targetDirectoryInfo = new DirectoryInfo(targetDirectory);
+            if (!targetDirectoryInfo.Exists)
             {
-                directoryInfo1.Create();
+                targetDirectoryInfo.Create();
             }
 
-            FileInfo[] files = directory.GetFiles();
-            foreach (FileInfo fileInfo in files)
+            foreach (FileInfo fileInfo in directory.GetFiles())
             {
-                string path = Path.Combine(str1, fileInfo.Name);
+                string path = Path.Combine(targetDirectory, fileInfo.Name);
                 fileInfo.CopyTo(path, true);
             }
             if (!copySubDirectories)
                 return;
 
-            DirectoryInfo[] directories = directory.GetDirectories();
-            foreach (DirectoryInfo directoryInfo2 in directories)
+            foreach (DirectoryInfo subDirectory in directory.GetDirectories())
             {
-                DirectoryCopy(directoryInfo2.FullName, str1, true);
+                DirectoryCopy(subDirectory.FullName, targetDirectory, true);
             }
         }
 
@@ -205,10 +194,10 @@ namespace DayzServerManager.Util
         {
             string sourcePath = _sourcePath == null ? Util.ServerPath : _sourcePath;
             string targetPath = _targetPath == null ? Util.BackupPath : _targetPath;
-            string str = targetPath + "/" + "Backup-" + DateTime.Now.ToString("dd.MM.yyyy-HH.mm.ss");
-            PrintDebug("[Backup] " + str, Util.MessageColor.Green);
-            SetLog("[Backup] " + str);
-            DirectoryCopy(sourcePath, str, false);
+            string backupFolder = targetPath + "/" + "Backup-" + DateTime.Now.ToString("dd.MM.yyyy-HH.mm.ss");
+            PrintDebug("[Backup] " + backupFolder, Util.MessageColor.Green);
+            SetLog("[Backup] " + backupFolder);
+            DirectoryCopy(sourcePath, backupFolder, false);
         }
 
         public static async Task SetFiles()
@@ -221,14 +210,14 @@ namespace DayzServerManager.Util
             PrintDebug("[Setup] Downloading SteamCMD...", Util.MessageColor.Green);
             SetLog("[Setup] Downloading SteamCMD...");
 
-            HttpClient _httpClient = new HttpClient();
+            HttpClient httpClient = new HttpClient();
             HttpRequestMessage httpRequestMessage = new HttpRequestMessage(HttpMethod.Get, "https://steamcdn-a.akamaihd.net/client/installer/steamcmd.zip");
-            HttpResponseMessage response = _httpClient.SendAsync(httpRequestMessage).Result;
+            HttpResponseMessage response = httpClient.SendAsync(httpRequestMessage).Result;
             string filesPath = ServerPath + "/steamcmd.zip";
-            FileStream writerpublic = File.Open(filesPath, FileMode.OpenOrCreate);
+            FileStream writer = File.Open(filesPath, FileMode.OpenOrCreate);
 
-            await response.Content.CopyToAsync(writerpublic);
-            writerpublic.Close();
+            await response.Content.CopyToAsync(writer);
+            writer.Close();
 
             System.IO.Compression.ZipFile.ExtractToDirectory(ServerPath + "/steamcmd.zip", ServerPath);
             File.Delete(ServerPath + "/steamcmd.zip");
