@@ -28,7 +28,8 @@ namespace DayzServerManager
 
             Program.ConfigClass config = JsonConvert.DeserializeObject<Program.ConfigClass>(File.ReadAllText("Config.txt"));
             string backupPath = config.BackupPath;
-            if (backupPath.Length == 0)
+            bool noBackupPath = backupPath.Length == 0;
+            if (noBackupPath)
             {
                 backupPath = Environment.CurrentDirectory + "/DayZBackup";
             }
@@ -41,7 +42,8 @@ namespace DayzServerManager
             Util.Util.RConPort = config.RConPort;
             Util.Util.RConPassword = config.RConPassword;
             string path = Util.Util.ServerPath + "/DZSA";
-            if (Directory.Exists(path))
+            bool dzsaExists = Directory.Exists(path);
+            if (dzsaExists)
             {
                 Util.Util.DirectoryCopy(path, Environment.CurrentDirectory, false);
             }
@@ -56,7 +58,8 @@ namespace DayzServerManager
             Util.Util.PrintDebug("[SteamCMD] Downloading server update..", Util.Util.MessageColor.Green);
 
             string cmd = "+force_install_dir \"" + Util.Util.ServerPath + "\"" + " +login anonymous" + " +app_update " + ConfigClass.AppID + " ";
-            if (Util.Util.modValidate && Util.Util.Mods.Count > 0)
+            bool validateMods = Util.Util.modValidate && Util.Util.Mods.Count > 0;
+            if (validateMods)
             {
                 string workshopItems = "";
                 foreach (uint modId in Util.Util.Mods)
@@ -67,7 +70,8 @@ namespace DayzServerManager
             }
             else
             {
-                if (Util.Util.Mods.Count > 0)
+                bool hasMods = Util.Util.Mods.Count > 0;
+                if (hasMods)
                 {
                     string workshopItems = "";
                     foreach (uint modId in Util.Util.Mods)
@@ -97,7 +101,8 @@ namespace DayzServerManager
             string workshopPath = Util.Util.ServerPath + "/steamapps/workshop/content/" + ConfigClass.GameID.ToString();
             foreach (uint modId in Util.Util.Mods)
             {
-                if (Util.Util.FileExist("meta.cpp", workshopPath + "/" + modId.ToString()))
+                bool hasMeta = Util.Util.FileExist("meta.cpp", workshopPath + "/" + modId.ToString());
+                if (hasMeta)
                 {
                     Util.Util.PrintDebug("[SyncFiles] Updating mod " + modId.ToString(), Util.Util.MessageColor.Yellow);
                     Util.Util.DirectoryCopy(workshopPath + "/" + modId.ToString(), Util.Util.ServerPath, true);

@@ -98,7 +98,8 @@ namespace DayzServerManager.Util
             Util.MessageColor messageColor = Util.MessageColor.White,
             bool canMention = false)
         {
-            if (!string.IsNullOrEmpty(Program.ConfigClass.Webhook))
+            bool noWebhook = string.IsNullOrEmpty(Program.ConfigClass.Webhook);
+            if (!noWebhook)
             {
                 HttpClient httpClient = new HttpClient();
                 string color;
@@ -118,7 +119,8 @@ namespace DayzServerManager.Util
                         break;
                 }
                 List<string> ownerIDs = Program.ConfigClass.OwnerIDs;
-                if (ownerIDs == null || ownerIDs.Count == 0)
+                bool noOwners = ownerIDs == null || ownerIDs.Count == 0;
+                if (noOwners)
                 {
                     canMention = false;
                 }
@@ -137,7 +139,8 @@ namespace DayzServerManager.Util
                 Dictionary<string, object> embed = new Dictionary<string, object>();
                 embed.Add("title", title);
                 embed.Add("description", description);
-                if (color != null)
+                bool hasColor = color != null;
+                if (hasColor)
                 {
                     embed.Add("color", color);
                 }
